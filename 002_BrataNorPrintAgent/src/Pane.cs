@@ -1,0 +1,6 @@
+using BrataNor.PrintAgent.Core;
+
+namespace BrataNor.PrintAgent;
+
+/// The pane a worker is looking at.
+public enum Pane { Printers, Activity, Settings }
