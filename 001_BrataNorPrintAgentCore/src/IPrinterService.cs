@@ -15,7 +15,7 @@ public interface IPrinterService
     /// <summary>
     /// Prints a PDF <paramref name="copies"/> times on the named printer at the given paper size.
     /// </summary>
-    Task PrintPdfAsync(byte[] pdf, string printerName, string paperSize, int copies);
+    Task PrintPdfAsync(byte[] pdf, string printerName, string? paperSize, int copies);
 
     /// <summary>
     /// Sends raw printer data <paramref name="copies"/> times to the named printer.
