@@ -144,7 +144,7 @@ public partial class SettingsPage : UserControl
     void EditUrl_Click(object sender, RoutedEventArgs e)
     {
         // With no override, editing starts from the default address.
-        UrlBox.Text = _agent.Config.Config.ServerUrlOverride ?? "https://ship.bratanor.example";
+        UrlBox.Text = _agent.Config.Config.ServerUrlOverride ?? AgentConfig.DefaultServerUrl;
         SetEditing(true);
         UrlBox.Focus();
         UrlBox.SelectAll();
@@ -156,7 +156,7 @@ public partial class SettingsPage : UserControl
     {
         var typed = UrlBox.Text.Trim();
         _agent.Config.Update(c => c.ServerUrlOverride =
-            typed.Length == 0 || typed.TrimEnd('/') == "https://ship.bratanor.example" ? null : typed);
+            typed.Length == 0 || typed.TrimEnd('/') == AgentConfig.DefaultServerUrl ? null : typed);
         SetEditing(false);
     }
 
