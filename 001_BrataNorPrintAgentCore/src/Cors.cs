@@ -26,8 +26,7 @@ public sealed class Cors
             return HttpResponse.Error(403, "Origin not allowed", this, origin);
         var response = new HttpResponse(204, [], this, origin)
             .With("Access-Control-Allow-Methods", "GET, POST, OPTIONS")
-            .With("Access-Control-Allow-Headers", "Authorization, Content-Type")
-            .With("Access-Control-Max-Age", "600");
+            .With("Access-Control-Allow-Headers", "Authorization, Content-Type");
         return privateNetwork ? response.With("Access-Control-Allow-Private-Network", "true") : response;
     }
 }
