@@ -42,13 +42,15 @@ public sealed class WindowsPrinters : IPrinterService
         var papers = job.PrinterSettings.PaperSizes.Cast<PaperSize>().ToList();
         var options = papers.Select((p, i) => new PaperOption(i, p.Width, p.Height)).ToList();
         var hint = PaperMatching.ParseHint(paperSize);
+        // Each page's own size, read once for all copies.
+        var pageSizes = Enumerable.Range(0, pageCount).Select(i => PointsInHundredths(document.PageSize(i))).ToList();
         // Every page once per copy, each copy whole before the next.
         var sequence = Enumerable.Repeat(Enumerable.Range(0, pageCount), copies).SelectMany(pages => pages).ToList();
         var next = 0;
 
         job.QueryPageSettings += (_, e) =>
         {
-            var (width, height) = hint is { } h ? HintInHundredths(h) : PointsInHundredths(document.PageSize(sequence[next]));
+            var (width, height) = hint is { } h ? HintInHundredths(h) : pageSizes[sequence[next]];
             // With no paper near the label's size, the printer's default paper is left in place.
             if (PaperMatching.Nearest(options, width, height) is { } choice)
             {
@@ -58,7 +60,7 @@ public sealed class WindowsPrinters : IPrinterService
         };
         job.PrintPage += (_, e) =>
         {
-            DrawPage(document, sequence[next], e);
+            DrawPage(document, sequence[next], pageSizes[sequence[next]], e);
             e.HasMorePages = ++next < sequence.Count;
         };
         try { job.Print(); }
@@ -80,13 +82,13 @@ public sealed class WindowsPrinters : IPrinterService
 
     /// Renders the page at the printer's resolution and draws it as large as it fits on the paper,
     /// centred, keeping its shape.
-    private static void DrawPage(PdfDocument document, int index, PrintPageEventArgs e)
+    private static void DrawPage(PdfDocument document, int index, (double Width, double Height) pageSize, PrintPageEventArgs e)
     {
         var graphics = e.Graphics!;
         // The graphics start at the printable area's corner; PageBounds are the whole paper.
         graphics.TranslateTransform(-e.PageSettings.HardMarginX, -e.PageSettings.HardMarginY);
         var paper = e.PageBounds;
-        var (pageWidth, pageHeight) = PointsInHundredths(document.PageSize(index));
+        var (pageWidth, pageHeight) = pageSize;
         var scale = Math.Min(paper.Width / pageWidth, paper.Height / pageHeight);
         var target = new RectangleF(
             (float)(paper.Left + (paper.Width - pageWidth * scale) / 2),
