@@ -19,7 +19,7 @@ public sealed partial class PdfDocument : IDisposable
     /// </summary>
     static bool _initialised;
 
-    readonly GCHandle _data;
+    GCHandle _data;
     IntPtr _doc;
 
     [LibraryImport("pdfium")] private static partial void FPDF_InitLibrary();

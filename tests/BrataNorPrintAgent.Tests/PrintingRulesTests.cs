@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using BrataNor.PrintAgent.Core;
 
 namespace BrataNor.PrintAgent.Tests;
@@ -20,6 +21,15 @@ public class PrintingRulesTests
         Assert.True(Blue(149, 413) < 128, "the border is dark");
 
         Assert.Throws<PrintException>(() => PdfDocument.Load("not a pdf at all"u8.ToArray()));
+
+        // A second Dispose (the using block's) must not free the pinned buffer's handle again,
+        // or two later handles share one slot.
+        document.Dispose();
+        document.Dispose();
+        var buffers = Enumerable.Range(0, 1000).Select(_ => new byte[1]).ToList();
+        var handles = buffers.Select(b => GCHandle.Alloc(b, GCHandleType.Pinned)).ToList();
+        Assert.All(buffers, (b, i) => Assert.Same(b, handles[i].Target));
+        handles.ForEach(h => h.Free());
     }
 
     [Fact]
