@@ -202,14 +202,14 @@ public sealed class LocalPrintServer : IAsyncDisposable
         var config = _config.Config;
         var body = new StatusResponse
         {
-            AppName = "BrataNor Print Agent",
+            AppName = AppInfo.Name,
             Version = AppInfo.Version,
             Port = State is ServerState.Running r ? r.Port : config.ServerPort,
             Printers = _printers.ListPrinters().ToList(),
             ConfiguredLabelTypes = config.Mappings.Keys.ToList(),
             UseZpl = config.UseZpl,
             Pairing = _tokens.PairingKeyId is { } kid
-                ? new PairingInfo { KeyId = kid, Rejected = _tokens.PairingRejected ? true : (bool?)null }
+                ? new PairingInfo { KeyId = kid, Rejected = _tokens.PairingRejected ? true : null }
                 : null,
         };
         return Json(body, origin);
@@ -359,9 +359,9 @@ public sealed class LocalPrintServer : IAsyncDisposable
         {
             nonce,
             expiresIn = (int)PairingNonces.Ttl.TotalSeconds,
-            appName = "BrataNor Print Agent",
+            appName = AppInfo.Name,
             version = AppInfo.Version,
-            browserConnect = 1,
+            browserConnect = StatusResponse.BrowserConnectRevision,
         }, origin);
     }
 

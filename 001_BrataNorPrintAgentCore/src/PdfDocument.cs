@@ -22,20 +22,20 @@ public sealed partial class PdfDocument : IDisposable
     GCHandle _data;
     IntPtr _doc;
 
-    [LibraryImport("pdfium")] private static partial void FPDF_InitLibrary();
-    [LibraryImport("pdfium")] private static partial IntPtr FPDF_LoadMemDocument(IntPtr data, int size, IntPtr password);
-    [LibraryImport("pdfium")] private static partial int FPDF_GetPageCount(IntPtr document);
-    [LibraryImport("pdfium")] private static partial IntPtr FPDF_LoadPage(IntPtr document, int index);
-    [LibraryImport("pdfium")] private static partial float FPDF_GetPageWidthF(IntPtr page);
-    [LibraryImport("pdfium")] private static partial float FPDF_GetPageHeightF(IntPtr page);
-    [LibraryImport("pdfium")] private static partial void FPDF_ClosePage(IntPtr page);
-    [LibraryImport("pdfium")] private static partial void FPDF_CloseDocument(IntPtr document);
-    [LibraryImport("pdfium")] private static partial IntPtr FPDFBitmap_Create(int width, int height, int alpha);
-    [LibraryImport("pdfium")] private static partial int FPDFBitmap_FillRect(IntPtr bitmap, int left, int top, int width, int height, uint color);
-    [LibraryImport("pdfium")] private static partial void FPDF_RenderPageBitmap(IntPtr bitmap, IntPtr page, int startX, int startY, int sizeX, int sizeY, int rotate, int flags);
-    [LibraryImport("pdfium")] private static partial IntPtr FPDFBitmap_GetBuffer(IntPtr bitmap);
-    [LibraryImport("pdfium")] private static partial int FPDFBitmap_GetStride(IntPtr bitmap);
-    [LibraryImport("pdfium")] private static partial void FPDFBitmap_Destroy(IntPtr bitmap);
+    [LibraryImport(Lib)] private static partial void FPDF_InitLibrary();
+    [LibraryImport(Lib)] private static partial IntPtr FPDF_LoadMemDocument(IntPtr data, int size, IntPtr password);
+    [LibraryImport(Lib)] private static partial int FPDF_GetPageCount(IntPtr document);
+    [LibraryImport(Lib)] private static partial IntPtr FPDF_LoadPage(IntPtr document, int index);
+    [LibraryImport(Lib)] private static partial float FPDF_GetPageWidthF(IntPtr page);
+    [LibraryImport(Lib)] private static partial float FPDF_GetPageHeightF(IntPtr page);
+    [LibraryImport(Lib)] private static partial void FPDF_ClosePage(IntPtr page);
+    [LibraryImport(Lib)] private static partial void FPDF_CloseDocument(IntPtr document);
+    [LibraryImport(Lib)] private static partial IntPtr FPDFBitmap_Create(int width, int height, int alpha);
+    [LibraryImport(Lib)] private static partial int FPDFBitmap_FillRect(IntPtr bitmap, int left, int top, int width, int height, uint color);
+    [LibraryImport(Lib)] private static partial void FPDF_RenderPageBitmap(IntPtr bitmap, IntPtr page, int startX, int startY, int sizeX, int sizeY, int rotate, int flags);
+    [LibraryImport(Lib)] private static partial IntPtr FPDFBitmap_GetBuffer(IntPtr bitmap);
+    [LibraryImport(Lib)] private static partial int FPDFBitmap_GetStride(IntPtr bitmap);
+    [LibraryImport(Lib)] private static partial void FPDFBitmap_Destroy(IntPtr bitmap);
 
     const int FpdfAnnot = 0x01;      // Render annotations
     const int FpdfPrinting = 0x0800; // Render for printing
