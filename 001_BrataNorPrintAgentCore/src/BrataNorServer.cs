@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 namespace BrataNor.PrintAgent.Core;
 
 /// <summary>
-/// The one place an BrataNor base URL becomes a pair-init / connect-init / pair-finalize
+/// The one place a BrataNor base URL becomes a pair-init / connect-init / pair-finalize
 /// destination, so these failures read identically whichever action was taken.
 /// </summary>
 public static class BrataNorServer

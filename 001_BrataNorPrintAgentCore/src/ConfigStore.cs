@@ -59,8 +59,6 @@ public sealed class ConfigStore
         });
     }
 
-    // A config.json that fails to load must not block startup: quarantine it so the agent comes up
-    // with defaults and the next successful Update rewrites a fresh, valid file in its place.
     void Save()
     {
         try
@@ -74,6 +72,8 @@ public sealed class ConfigStore
         }
     }
 
+    // A config.json that fails to load must not block startup: quarantine it so the agent comes up
+    // with defaults and the next successful Update rewrites a fresh, valid file in its place.
     static AgentConfig Load(string path, string dataDirectory)
     {
         if (!File.Exists(path)) return new AgentConfig();

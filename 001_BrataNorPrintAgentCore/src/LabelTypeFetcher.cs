@@ -36,8 +36,8 @@ public sealed class LabelTypeFetcher
     {
         string token = _tokens.Read() ?? throw new PrintException("Pair this computer with BrataNor first.");
 
-        if (!BrataNorServer.TryResolve(_config.Config.EffectiveServerUrl(), "/api/print-agent/label-types", out Uri? uri, out string? reason))
-            throw new PrintException(reason!);
+        if (!BrataNorServer.TryResolve(_config.Config.EffectiveServerUrl(), "/api/print-agent/label-types", out Uri? uri, out string reason))
+            throw new PrintException(reason);
 
         using var request = new HttpRequestMessage(HttpMethod.Get, uri);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);

@@ -127,5 +127,5 @@ public static class PaperMatching
     /// <summary>
     /// Whether a paper side is near enough to the target side to print at its own size: within 25%.
     /// </summary>
-    internal static bool ShapeMatches(double width, double target) => target > 0 && width / target is >= 0.75 and <= 1.25;
+    internal static bool ShapeMatches(double side, double target) => target > 0 && side / target is >= 0.75 and <= 1.25;
 }

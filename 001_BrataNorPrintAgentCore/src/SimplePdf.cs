@@ -34,8 +34,8 @@ public static class SimplePdf
 
         objects.Add("<< /Type /Catalog /Pages 2 0 R >>");
         objects.Add($"<< /Type /Pages /Kids [{string.Join(" ", pageIds.Select(id => $"{id} 0 R"))}] /Count {pages.Count} >>");
-        objects.Add($"<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold >>");
-        objects.Add($"<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>");
+        objects.Add("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold >>");
+        objects.Add("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>");
 
         foreach (var (page, i) in pages.Select((p, i) => (p, i)))
         {
