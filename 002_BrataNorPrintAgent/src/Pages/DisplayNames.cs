@@ -7,7 +7,7 @@ public static class DisplayNames
     /// Codes not listed here come back unchanged, so a newly added carrier still shows its raw
     /// code.
     /// </summary>
-    public static string Carrier(string code) => code switch
+    public static string? Carrier(string? code) => code switch
     {
         "auspost" => "Australia Post",
         "auspost_mypost" => "MyPost Business",
@@ -17,17 +17,17 @@ public static class DisplayNames
         "tnt_au" => "TNT",
         "aramex" => "Aramex",
         "dhl_express" => "DHL Express",
-        "" => null!,
+        "" => null,
         _ => code,
     };
 
     /// <summary>
     /// Only the 100x150 hint is reworded; other hints show as given.
     /// </summary>
-    public static string Paper(string hint) => hint switch
+    public static string? Paper(string? hint) => hint switch
     {
         "100x150" => "100 × 150 mm",
-        "" => null!,
+        "" => null,
         _ => hint,
     };
 }

@@ -100,10 +100,6 @@ public partial class PrintersPage : UserControl
 			await _agent.LabelTypes.RefreshAsync();
 			_refreshError = null;
 		}
-		catch (PrintException ex)
-		{
-			_refreshError = ex.Message;
-		}
 		catch (Exception ex)
 		{
 			_refreshError = ex.Message;
@@ -146,7 +142,6 @@ public partial class PrintersPage : UserControl
 		EmptyState.Visibility = rows.Count == 0 && _refreshError == null ? Visibility.Visible : Visibility.Collapsed;
 		Footer.Visibility = rows.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
 
-		var Groups = this.Groups;
 		Groups.Children.Clear();
 		var order = new[] { "domestic", "international", "other" };
 		var groupLabels = new Dictionary<string, string>
